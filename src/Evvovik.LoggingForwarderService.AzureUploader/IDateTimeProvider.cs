@@ -1,0 +1,9 @@
+using System;
+
+namespace Evvovik
+{
+	public interface IDateTimeProvider
+	{
+		DateTime GetCurrentUtc();
+	}
+}

@@ -1,0 +1,9 @@
+using System.Threading;
+
+namespace Evvovik.LoggingForwarderService.Lifecycle
+{
+	public interface ILfsLifecycle
+	{
+		CancellationToken CancellationToken { get; }
+	}
+}

@@ -1,0 +1,7 @@
+namespace Evvovik.IO
+{
+	public interface ITempDataDirectory
+	{
+		string DirPath { get; }
+	}
+}

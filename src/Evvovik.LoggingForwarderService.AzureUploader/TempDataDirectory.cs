@@ -1,0 +1,17 @@
+using System;
+
+namespace Evvovik.IO
+{
+	public class TempDataDirectory : ITempDataDirectory
+	{
+		public string DirPath { get; }
+
+		public TempDataDirectory(string dirPath)
+		{
+			if (dirPath == null)
+				throw new ArgumentNullException(nameof(dirPath));
+
+			DirPath = dirPath;
+		}
+	}
+}
