@@ -36,7 +36,7 @@ namespace Evvovik.LoggingForwarderService.AzureUploader.Example
 
 					var sender = container.Resolve<ILogPackageSender>();
 					var repository = container.Resolve<ILoggingForwarderServiceRepository>();
-					foreach (var file in args.Skip(2))
+					foreach (var file in args.Skip(2).TakeWhile(f => !lifecycle.CancellationToken.IsCancellationRequested))
 					{
 						using (var payload = File.OpenRead(file))
 						{
