@@ -113,11 +113,11 @@ namespace Evvovik.LoggingForwarderService.AzureUploader
 			using (var cts = CancellationTokenSource.CreateLinkedTokenSource(_lfsLifecycle.CancellationToken, cancellationToken))
 			{
 				var token = cts.Token;
-				return await Task.Run(() => UploadPackage(package, token), token);
+				return await Task.Run(() => UploadPackage(package, omitProgressTracking, token), token);
 			}
 		}
 
-		private async Task<UploadResult> UploadPackage(IEncryptedLogPackage package, CancellationToken cancellationToken)
+		private async Task<UploadResult> UploadPackage(IEncryptedLogPackage package, bool omitProgressTracking, CancellationToken cancellationToken)
 		{
 			_logger.LogTrace($"{nameof(AzureUploadManager)}.{nameof(UploadPackage)}: Uploading package for Client ID: {package.ClientId}");
 
@@ -140,7 +140,7 @@ namespace Evvovik.LoggingForwarderService.AzureUploader
 			try
 			{
 				var zipFileName = $"{folderName}.zip";
-				var result = await UploadFileInternal(folderPath, zipFileName, package, keyConfig, cancellationToken);
+				var result = await UploadFileInternal(folderPath, zipFileName, package, omitProgressTracking, keyConfig, cancellationToken);
 				if (result.StatusCode != HttpStatusCode.OK || UploadAbortRequested(package))
 				{
 					return result;
@@ -169,7 +169,7 @@ namespace Evvovik.LoggingForwarderService.AzureUploader
 			}
 		}
 
-		private async Task<UploadResult> UploadFileInternal(string folderPath, string zipFileName, IEncryptedLogPackage package, SharedAccessSignatureDto keyConfig, CancellationToken cancellationToken)
+		private async Task<UploadResult> UploadFileInternal(string folderPath, string zipFileName, IEncryptedLogPackage package, bool omitProgressTracking, SharedAccessSignatureDto keyConfig, CancellationToken cancellationToken)
 		{
 			var packageFilePath = Path.Combine(folderPath, "package.json");
 			var zipFilePath = Path.Combine(_packageDirPath, zipFileName);
@@ -204,7 +204,7 @@ namespace Evvovik.LoggingForwarderService.AzureUploader
 				using (var fileStream = _fileSystem.Open(zipFilePath, FileMode.Open, FileAccess.Read, FileShare.Read))
 				using (var progressableStream = new ProgressableStream(_dateTimeProvider, fileStream.ToImplementation<Stream>()))
 				{
-					var progress = PrepareUploadProgressTracking(package.PackageId, progressableStream);
+					var progress = omitProgressTracking ? null : PrepareUploadProgressTracking(package.PackageId, progressableStream);
 					EventHandler<StreamProgressEventArgs> onBytesRead = null;
 					ILifetimeScope scope = null;
 
