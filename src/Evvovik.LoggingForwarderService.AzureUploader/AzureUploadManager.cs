@@ -267,7 +267,6 @@ namespace Evvovik.LoggingForwarderService.AzureUploader
 			{
 				return null;
 			}
-			var utcNow = DateTime.UtcNow;
 			var progress = new UploadProgress
 			{
 				UniqueId = packageId,
@@ -275,7 +274,7 @@ namespace Evvovik.LoggingForwarderService.AzureUploader
 				TotalBytesTransferred = 0,
 				PercentTransferred = 0,
 				EstimatedUploadEnd = null,
-				UploadStarted = utcNow
+				UploadStarted = DateTime.UtcNow
 			};
 			_loggingForwarderServiceRepository.AddOrUpdate(progress);
 			return progress;
